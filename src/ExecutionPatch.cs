@@ -49,7 +49,7 @@ internal static class VfxTint
     private static readonly FieldInfo TrailColors = typeof(MeleeWeaponTrail).GetField("_colors", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
     private static readonly FieldInfo TrailMaterial = typeof(MeleeWeaponTrail).GetField("_material", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
-    internal static void Apply(GameObject root, Color target, ManualLogSource log, string label)
+    internal static void Apply(GameObject root, Color target, ManualLogSource log = null, string label = null)
     {
         int count = 0;
         // Inactive children are included, so systems that are enabled later are tinted as well.
