@@ -224,7 +224,8 @@ namespace Jotunn.Managers
                 if (typeof(StatusEffect).IsAssignableFrom(type))
                     return ObjectDB.instance?.m_StatusEffects.FirstOrDefault(se => se != null && se.name == name && type.IsInstanceOfType(se));
                 IEnumerable<GameObject> loaded = (ZNetScene.instance?.m_prefabs ?? new List<GameObject>())
-                    .Concat(ObjectDB.instance?.m_items ?? new List<GameObject>()).Concat(Instance.Prefabs);
+                    .Concat(ObjectDB.instance?.m_items ?? new List<GameObject>()).Concat(Instance.Prefabs)
+                    .Concat(Instance.container != null ? Instance.Container.Cast<Transform>().Select(t => t.gameObject) : new GameObject[0]); // clones not added are loaded too
                 GameObject go = loaded.FirstOrDefault(p => p != null && p.name == name);
                 if (go == null || type == typeof(GameObject)) return go;
                 return go.GetComponent(type);

@@ -361,9 +361,9 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyNow(c);
+                foreach (Component c in go.components.ToList()) if (!(c is Transform)) DestroyNow(c);
                 go.transform.parentT?.children.Remove(go.transform);
-                go.destroyed = true;
+                go.transform.destroyed = go.destroyed = true;
                 return;
             }
             if (obj is Component comp)
