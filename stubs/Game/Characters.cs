@@ -297,6 +297,7 @@ public class Player : Humanoid
     public float GetStamina() => m_stamina;
     public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;
     public override void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
+    public void AddStamina(float v) => m_stamina = Mathf.Min(m_maxStamina, m_stamina + v);
 
     /// <summary>Builds a piece where the player places it, with the player as its creator.</summary>
     public GameObject PlacePiece(Piece piece, Vector3 position, Quaternion rotation)

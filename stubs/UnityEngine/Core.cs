@@ -55,6 +55,8 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float t = 0f) { if (obj) Engine.ScheduleDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) Engine.DestroyNow(obj); }
+        /// <summary>The live components of type T on active objects (no prefabs, nothing destroyed).</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<Component>().OfType<T>().ToArray();
     }
 
     public class ScriptableObject : Object
@@ -361,7 +363,7 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyNow(c);
+                foreach (Component c in go.components.ToList()) if (c is Transform) c.destroyed = true; else DestroyNow(c);
                 go.transform.parentT?.children.Remove(go.transform);
                 go.destroyed = true;
                 return;
