@@ -55,6 +55,8 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float t = 0f) { if (obj) Engine.ScheduleDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) Engine.DestroyNow(obj); }
+        /// <summary>The live components of type T on active objects (no prefabs, nothing destroyed).</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<Component>().OfType<T>().ToArray();
     }
 
     public class ScriptableObject : Object
