@@ -361,7 +361,7 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyNow(c);
+                foreach (Component c in go.components.ToList()) if (c is Transform) c.destroyed = true; else DestroyNow(c);
                 go.transform.parentT?.children.Remove(go.transform);
                 go.destroyed = true;
                 return;
