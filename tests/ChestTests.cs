@@ -26,12 +26,6 @@ public class ChestTests
         finally { entry.Value = old; }
     }
 
-    static float Stamina
-    {
-        get => Player.m_localPlayer.GetStamina();
-        set => typeof(Player).GetField("m_stamina", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(Player.m_localPlayer, value);
-    }
-
     [Fact]
     public void SealedChestIsAPrivateFurniturePieceForOneSealAtTheWorkbench()
     {
@@ -177,7 +171,7 @@ public class ChestTests
     public void EternalToolsSwingForOneStaminaWithoutWearOrUpgradesTinted()
     {
         Player p = Player.m_localPlayer;
-        float stamina = Stamina;
+        float stamina = p.GetStamina();
         foreach (string name in Tools)
         {
             ItemDrop.ItemData.SharedData s = World.Shared(name);
@@ -190,9 +184,9 @@ public class ChestTests
             {
                 p.EquipItem(tool);
                 Assert.True(p.StartAttack(null, false));
-                Assert.Equal(stamina - 1f, Stamina, 3);
+                Assert.Equal(stamina - 1f, p.GetStamina(), 3);
             }
-            finally { p.UnequipItem(tool); Stamina = stamina; World.Run(1f); }
+            finally { p.UnequipItem(tool); p.AddStamina(stamina - p.GetStamina()); World.Run(1f); }
         }
         Assert.Equal(Color.white, World.Item("Hoe").transform.Find("attach/default").GetComponent<MeshRenderer>().sharedMaterial.GetColor("_Color"));
     }
