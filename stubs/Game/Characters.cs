@@ -171,7 +171,6 @@ public class Character : MonoBehaviour
 
     /// <summary>The time the character isn't held to the ground.</summary>
     public void TimeoutGroundForce(float time) => m_groundForceUntil = Time.time + time;
-    public bool GroundForceTimedOut() => Time.time < m_groundForceUntil;
 }
 
 public class Humanoid : Character

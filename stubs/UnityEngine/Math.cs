@@ -181,7 +181,7 @@ namespace UnityEngine
         public static float Angle(Quaternion a, Quaternion b)
         {
             float dot = Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w);
-            return (float)(2.0 * Math.Acos(Math.Min(1f, dot)) * Mathf.Rad2Deg);
+            return dot > 0.999999f ? 0f : (float)(2.0 * Math.Acos(dot) * Mathf.Rad2Deg);
         }
 
         public override string ToString() => ToString("F5", CultureInfo.InvariantCulture);
@@ -199,8 +199,8 @@ namespace UnityEngine
     [Serializable]
     public struct BoneWeight
     {
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0;
+        public float weight0;
     }
 
     [Serializable]
@@ -299,8 +299,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random rng = new System.Random(12345);
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        private static readonly System.Random rng = new System.Random(12345);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;

@@ -67,7 +67,6 @@ namespace UnityEngine
             for (int i = 0; i < known.Length; i++) names[i] = known[i];
         }
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => names[layer] ?? "";
         public static int GetMask(params string[] layerNames) =>
             layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | 1 << l);
     }

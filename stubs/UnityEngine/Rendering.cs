@@ -19,7 +19,6 @@ namespace UnityEngine
         private Matrix4x4[] poses = new Matrix4x4[0];
 
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
         public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = (Vector4[])value.Clone(); }
@@ -88,7 +87,6 @@ namespace UnityEngine
         public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         internal override Object CloneAsset() => new Material(this);
     }
 
@@ -111,7 +109,6 @@ namespace UnityEngine
         private static Texture2D black;
         public static Texture2D blackTexture => black ?? (black = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "BlackTexture" });
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
