@@ -170,9 +170,10 @@ public class CombatTwoTests : IDisposable
     }
 
     [Fact]
-    public void DaggersSizeRebuildsTheSkinnedDaggers()
+    public void DaggerSettingsRebuildTheSkinnedDaggersAndToggleTheAura()
     {
-        Mesh mesh = World.Item("Thunderfang").transform.Find("attach_skin").GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh;
+        Transform skin = World.Item("Thunderfang").transform.Find("attach_skin");
+        Mesh mesh = skin.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh;
         Vector3[] before = mesh.vertices;
         float size = World.Setting<float>("Thunderfang", "Daggers Size").Value;
         Set("Thunderfang", "Daggers Size", size * 2f);
@@ -182,6 +183,16 @@ public class CombatTwoTests : IDisposable
         // within the right hand's copy, every vertex lies twice as far from the first
         for (int i = 1; i < after.Length / 2; i++)
             Assert.True(after[i] - after[0] == (before[i] - before[0]) * 2f, $"vertex {i}");
+        // reversing turns the right dagger about its length: its copy moves, the left one stays
+        Set("Thunderfang", "Reverse Right Dagger", !World.Setting<bool>("Thunderfang", "Reverse Right Dagger").Value);
+        Vector3[] reversed = mesh.vertices;
+        Assert.Contains(Enumerable.Range(0, after.Length / 2), i => reversed[i] != after[i]);
+        Assert.All(Enumerable.Range(after.Length / 2, after.Length / 2), i => Assert.True(reversed[i] == after[i]));
+
+        GameObject aura = skin.Find("Runeforged_AuraTrovao").gameObject;
+        Assert.True(aura.activeSelf);
+        Set("Thunderfang", "Thunder Aura", false);
+        Assert.False(aura.activeSelf);
     }
 
     [Fact]
@@ -279,6 +290,50 @@ public class CombatTwoTests : IDisposable
         Assert.Equal(55f, Lost(attacker));
         Assert.Equal(20f, attacker.GetVelocity().z, 3); // push 200 on a body of mass 10, away from the player
         Assert.Equal(blasts + 1, Fx("Runeforged_ContraAtaqueFx").Count);
+    }
+
+    [Fact]
+    public void GauntletsSizeAndFlipRebuildThePlates()
+    {
+        Mesh mesh = World.Item("CrimsonFury").transform.Find("attach_skin").GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh;
+        Vector3[] before = mesh.vertices;
+        Set("Crimson Fury", "Gauntlets Size", World.Setting<float>("Crimson Fury", "Gauntlets Size").Value * 2f);
+        Vector3[] bigger = mesh.vertices;
+        Assert.NotEmpty(before);
+        Assert.All(Enumerable.Range(0, before.Length), i => Assert.True(bigger[i] == before[i] * 2f));
+        Set("Crimson Fury", "Flip Gauntlet Plates", !World.Setting<bool>("Crimson Fury", "Flip Gauntlet Plates").Value);
+        Vector3[] flipped = mesh.vertices;
+        // turned about the bone's up axis: x and z change sign, y stays
+        Assert.All(Enumerable.Range(0, before.Length), i => Assert.True(flipped[i] == new Vector3(-bigger[i].x, bigger[i].y, -bigger[i].z)));
+    }
+
+    [Fact]
+    public void TheGlowsFollowChargesAndHeatOnTheLocalPlayersOwnItemsOnly()
+    {
+        Renderer Worn(string item, string path, Transform parent)
+        {
+            GameObject copy = Object.Instantiate(World.Item(item), parent);
+            spawned.Add(copy);
+            return copy.transform.Find(path).GetComponentInChildren<Renderer>(true);
+        }
+        var block = new MaterialPropertyBlock();
+        int emission = Shader.PropertyToID("_EmissionColor");
+        float Peak(Renderer r)
+        {
+            float peak = 0f;
+            for (int i = 0; i < 60; i++) { World.Run(0.02f); r.GetPropertyBlock(block); peak = Mathf.Max(peak, block.GetColor(emission).r); }
+            return peak;
+        }
+
+        Renderer plates = Worn("CrimsonFury", "attach_skin", p.transform), otherPlates = Worn("CrimsonFury", "attach_skin", null);
+        Renderer blade = Worn("SurtSword", "attach/default", p.transform);
+        Assert.InRange(Peak(plates), 2.1f, 2.7f);
+        Assert.InRange(Peak(blade), 1.35f, 4.5f);
+        for (int i = 0; i < GauntletEffects.MaxCharges; i++) GauntletEffects.AddCharge();
+        for (int i = 0; i < SurtEffects.MaxHeat; i++) SurtEffects.SwordHit(new HitData());
+        Assert.InRange(Peak(plates), 8.4f, 10.5f);
+        Assert.InRange(Peak(blade), 4.6f, 6f);
+        Assert.InRange(Peak(otherPlates), 2.1f, 2.7f);
     }
 
     // ---- J12 Surt's Forge ----

@@ -86,6 +86,7 @@ namespace UnityEngine
         }
 
         public GameObject gameObject => this;
+        public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
