@@ -148,9 +148,12 @@ public class CombatTests : IDisposable
         float speed = 1f;
         c.GetSEMan().ApplyStatusEffectSpeedMods(ref speed);
         Assert.Equal(0.6f, speed, 3);
+        Transform aura = c.transform.Find("Runeforged_AuraGravidade(Clone)");
+        Assert.NotNull(aura);
         World.Run(4f);
         Assert.False(c.GetSEMan().HaveStatusEffect(Gravity));
         Assert.Equal(1f, c.GetComponent<ZSyncAnimation>().GetSpeed());
+        Assert.True(aura == null);
     }
 
     [Fact]
@@ -268,6 +271,17 @@ public class CombatTests : IDisposable
         float before = c.GetHealth();
         for (int i = 0; i < 100 && c.GetHealth() == before; i++) World.Run(0.02f);
         return before - c.GetHealth();
+    }
+
+    [Fact]
+    public void BloodheartStagesTakeBlockDurabilityAndTierFromTheirDonors()
+    {
+        string[] donors = { "Battleaxe", "BattleaxeCrystal", "BattleaxeBlackmetal", "THSwordKrom", "THSwordGold" };
+        for (int i = 0; i < donors.Length; i++)
+        {
+            ItemDrop.ItemData.SharedData stage = World.Shared("Bloodheart" + (i + 1)), donor = World.Shared(donors[i]);
+            Assert.Equal((donor.m_blockPower, donor.m_maxDurability, donor.m_toolTier), (stage.m_blockPower, stage.m_maxDurability, stage.m_toolTier));
+        }
     }
 
     [Fact]
