@@ -74,12 +74,9 @@ namespace Host
             chain.m_radius = 4f;
             chain.m_chainObj = chain.gameObject;
             chain.m_chainEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = scene.GetPrefab("fx_chainlightning_red") } };
-            foreach (string bloodName in new[] { "THSwordSlayerBlood" })
-            {
-                ItemDrop.ItemData.SharedData blood = db.GetItemPrefab(bloodName).GetComponent<ItemDrop>().m_itemData.m_shared;
-                var splash = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = scene.GetPrefab("fx_bloodweapon_hit") } } };
-                blood.m_hitEffect = splash; blood.m_attack.m_hitEffect = splash; blood.m_secondaryAttack.m_hitEffect = splash;
-            }
+            ItemDrop.ItemData.SharedData blood = db.GetItemPrefab("THSwordSlayerBlood").GetComponent<ItemDrop>().m_itemData.m_shared;
+            var splash = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = scene.GetPrefab("fx_bloodweapon_hit") } } };
+            blood.m_hitEffect = splash; blood.m_attack.m_hitEffect = splash; blood.m_secondaryAttack.m_hitEffect = splash;
 
             // recipe items, and the ones whose icons the effects borrow
             foreach (string item in new[] { "FlametalNew", "GemstoneBlue", "MorgenSinew", "TrophyFallenValkyrie", "Iron", "Eitr", "BlackCore",
