@@ -86,6 +86,8 @@ public class Attack
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
 
     internal const int ChainLevels = 3;
+    /// <summary>The layers characters are hit on.</summary>
+    internal static readonly int CharacterMask = LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv");
 
     public AttackType m_attackType = AttackType.Horizontal;
     public float m_attackStamina = 10f;
@@ -145,8 +147,7 @@ public class Attack
         }
 
         var done = new HashSet<Character>();
-        int mask = LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv");
-        foreach (Collider col in Physics.OverlapSphere(t.position + Vector3.up, m_attackRange, mask))
+        foreach (Collider col in Physics.OverlapSphere(t.position + Vector3.up, m_attackRange, CharacterMask))
         {
             Character target = col.GetComponentInParent<Character>();
             if (target == null || target == character || target.IsDead() || !done.Add(target) || !BaseAI.IsEnemy(character, target)) continue;
@@ -211,8 +212,7 @@ public class Aoe : MonoBehaviour, IProjectile
         if (m_done || !m_hitCharacters) return;
         m_done = true;
         var hitAlready = new HashSet<Character>();
-        int mask = LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv");
-        foreach (Collider col in Physics.OverlapSphere(transform.position, m_radius, mask))
+        foreach (Collider col in Physics.OverlapSphere(transform.position, m_radius, Attack.CharacterMask))
         {
             Character c = col.GetComponentInParent<Character>();
             if (c == null || c.IsDead() || !hitAlready.Add(c) || c == m_owner && !m_hitOwner) continue;
@@ -258,8 +258,7 @@ public class Projectile : MonoBehaviour, IProjectile
     {
         m_age += Time.deltaTime;
         transform.position += m_vel * Time.deltaTime;
-        int mask = LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv");
-        Character target = Physics.OverlapSphere(transform.position, m_rayRadius, mask).Select(c => c.GetComponentInParent<Character>())
+        Character target = Physics.OverlapSphere(transform.position, m_rayRadius, Attack.CharacterMask).Select(c => c.GetComponentInParent<Character>())
             .FirstOrDefault(c => c != null && c != m_owner && !c.IsDead() && (m_owner == null || BaseAI.IsEnemy(m_owner, c)));
         if (target != null && m_hitData != null)
         {

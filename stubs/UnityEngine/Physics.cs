@@ -77,8 +77,9 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1) =>
             Engine.Live<Collider>()
-                .Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && Distance(c.WorldBounds, position) <= radius)
-                .OrderBy(c => Distance(c.WorldBounds, position)).ToArray();
+                .Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0)
+                .Select(c => (collider: c, distance: Distance(c.WorldBounds, position)))
+                .Where(c => c.distance <= radius).OrderBy(c => c.distance).Select(c => c.collider).ToArray();
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1)
         {
