@@ -191,11 +191,15 @@ public class ChestTests
         Assert.Equal(Color.white, World.Item("Hoe").transform.Find("attach/default").GetComponent<MeshRenderer>().sharedMaterial.GetColor("_Color"));
     }
 
+    /// <summary>The health a fall from 12 m takes off the player.</summary>
     static float FallDamage()
     {
-        float damage = 100f;
-        Player.m_localPlayer.GetSEMan().ModifyFallDamage(100f, ref damage);
-        return damage;
+        Player p = Player.m_localPlayer;
+        p.transform.position = new Vector3(0f, 12f, 0f);
+        World.Run(2f);
+        float lost = p.GetMaxHealth() - p.GetHealth();
+        p.SetHealth(p.GetMaxHealth());
+        return lost;
     }
 
     [Fact]
@@ -206,16 +210,18 @@ public class ChestTests
         int se = "SE_Runeforged_QuedaLeve".GetStableHashCode();
         try
         {
+            float plain = FallDamage();
+            Assert.True(plain > 0f);
             p.EquipItem(hammer);
             Assert.True(p.GetSEMan().HaveStatusEffect(se));
-            Assert.Equal(10f, FallDamage(), 3);
+            Assert.Equal(plain * 0.1f, FallDamage(), 3);
             p.UnequipItem(hammer);
             Assert.False(p.GetSEMan().HaveStatusEffect(se));
-            Assert.Equal(100f, FallDamage());
+            Assert.Equal(plain, FallDamage());
             With("Golden Hammer", "Fall Damage Reduction", 0.5f, () =>
             {
                 p.EquipItem(hammer);
-                Assert.Equal(50f, FallDamage(), 3);
+                Assert.Equal(plain * 0.5f, FallDamage(), 3);
                 p.UnequipItem(hammer);
             });
         }

@@ -13,6 +13,7 @@ public class CombatTests : IDisposable
 {
     private static readonly int Frostbite = DeepNorthEffects.FrostbiteName.GetStableHashCode();
     private static readonly int Gravity = VoidEffects.GravityName.GetStableHashCode();
+    private static readonly int EclipseFlight = "SE_Runeforged_SemQueda".GetStableHashCode();
     private static readonly int CharacterMask = LayerMask.GetMask("character");
     private readonly List<Action> undo = new List<Action>();
     private readonly List<GameObject> spawned = new List<GameObject>();
@@ -213,10 +214,13 @@ public class CombatTests : IDisposable
         Assert.True(P.StartAttack(null, true));
         Assert.Equal(new Vector3(0f, 7f, 12f), P.GetVelocity());
         Assert.Equal(75f, P.GetStamina());
-        Assert.True(P.GetSEMan().HaveStatusEffect("SE_Runeforged_SemQueda".GetStableHashCode()));
-        float fall = 50f;
-        P.GetSEMan().ModifyFallDamage(50f, ref fall);
-        Assert.Equal(0f, fall);
+        Assert.True(P.GetSEMan().HaveStatusEffect(EclipseFlight));
+        World.Run(2.1f); // landed, the cooldown over
+        Set("Eclipse Reaper", "Recoil Thrust Up", 14f); // thrown 10 m high: it lands within Eclipse Flight
+        Assert.True(P.StartAttack(null, true));
+        World.Run(2.9f);
+        Assert.True(P.IsOnGround());
+        Assert.Equal(P.GetMaxHealth(), P.GetHealth());
     }
 
     [Fact]

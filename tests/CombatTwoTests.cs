@@ -17,6 +17,7 @@ public class CombatTwoTests : IDisposable
 
     public void Dispose()
     {
+        p.ShowHandItems();
         p.StopBlocking();
         p.UnequipItem(p.GetRightItem());
         p.UnequipItem(p.GetLeftItem());
@@ -119,6 +120,20 @@ public class CombatTwoTests : IDisposable
     }
 
     [Fact]
+    public void ChainLightningStrikesAtMostMaxJumpsEnemiesBeyondTheFirst()
+    {
+        Set("Thunderfang", "Chain Lightning Chance", 1f);
+        Set("Thunderfang", "Chain Lightning Max Jumps", 2);
+        Equip("Thunderfang");
+        Character struck = Spawn("Eikthyr", 0f, 1.5f);
+        // five more behind the player, out of the swing, each within the chain's reach of the next
+        Character[] behind = Enumerable.Range(2, 5).Select(z => Spawn("Greydwarf", 0f, -z)).ToArray();
+        Swing(struck);
+        Assert.Equal(2, behind.Count(c => Lost(c) > 0f));
+        Assert.Equal(2, Object.FindObjectsOfType<TimedDestruction>().Count(t => t.name == "fx_chainlightning_red_Runeforged(Clone)"));
+    }
+
+    [Fact]
     public void JumpingWhileMovingWithThunderfangDashes()
     {
         Equip("Thunderfang");
@@ -196,12 +211,11 @@ public class CombatTwoTests : IDisposable
     }
 
     [Fact]
-    public void SheathedDaggersFollowTheHips()
+    public void HolsteredDaggersFollowTheHips()
     {
-        GameObject worn = Object.Instantiate(World.Item("Thunderfang"), p.transform);
-        spawned.Add(worn);
-        Transform sheath = worn.transform.Find("attach_back");
-        sheath.gameObject.SetActive(true);
+        Equip("Thunderfang");
+        p.HideHandItems();
+        Transform sheath = p.GetComponentInChildren<HipSheath>().transform;
         Transform hips = p.GetComponent<VisEquipment>().m_bodyModel.bones.Single(b => b.name == "Hips");
         Vector3 rest = hips.localPosition;
         try
@@ -310,30 +324,31 @@ public class CombatTwoTests : IDisposable
     [Fact]
     public void TheGlowsFollowChargesAndHeatOnTheLocalPlayersOwnItemsOnly()
     {
-        Renderer Worn(string item, string path, Transform parent)
-        {
-            GameObject copy = Object.Instantiate(World.Item(item), parent);
-            spawned.Add(copy);
-            return copy.transform.Find(path).GetComponentInChildren<Renderer>(true);
-        }
         var block = new MaterialPropertyBlock();
         int emission = Shader.PropertyToID("_EmissionColor");
-        float Peak(Renderer r)
+        float Peak(Component glow)
         {
+            Renderer r = glow.GetComponent<Renderer>();
             float peak = 0f;
             for (int i = 0; i < 60; i++) { World.Run(0.02f); r.GetPropertyBlock(block); peak = Mathf.Max(peak, block.GetColor(emission).r); }
             return peak;
         }
 
-        Renderer plates = Worn("CrimsonFury", "attach_skin", p.transform), otherPlates = Worn("CrimsonFury", "attach_skin", null);
-        Renderer blade = Worn("SurtSword", "attach/default", p.transform);
+        var other = (Player)Spawn("Player", 5f, 0f); // another player wearing the same gauntlets
+        other.EquipItem(World.Item("CrimsonFury").GetComponent<ItemDrop>().m_itemData.Clone());
+        Equip("CrimsonFury");
+        Brasa plates = p.GetComponentInChildren<Brasa>(), otherPlates = other.GetComponentInChildren<Brasa>();
+        Character struck = Spawn("Eikthyr", 0f, 1.5f);
         Assert.InRange(Peak(plates), 2.1f, 2.7f);
-        Assert.InRange(Peak(blade), 1.35f, 4.5f);
-        for (int i = 0; i < GauntletEffects.MaxCharges; i++) GauntletEffects.AddCharge();
-        for (int i = 0; i < SurtEffects.MaxHeat; i++) SurtEffects.SwordHit(new HitData());
+        for (int i = 0; i < GauntletEffects.MaxCharges; i++) Hit(struck);
         Assert.InRange(Peak(plates), 8.4f, 10.5f);
-        Assert.InRange(Peak(blade), 4.6f, 6f);
         Assert.InRange(Peak(otherPlates), 2.1f, 2.7f);
+
+        Equip("SurtSword");
+        BrilhoCargas blade = p.GetComponentInChildren<BrilhoCargas>();
+        Assert.InRange(Peak(blade), 1.35f, 4.5f);
+        for (int i = 0; i < SurtEffects.MaxHeat; i++) Hit(struck);
+        Assert.InRange(Peak(blade), 4.6f, 6f);
     }
 
     // ---- J12 Surt's Forge ----

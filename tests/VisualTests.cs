@@ -83,7 +83,13 @@ public class VisualTests
             World.Run(0.2f);
             Assert.InRange(swing, 20f, 90f);
             Assert.NotEqual(swing, Tilt(), 1f);
-            World.Run(5f);
+            // turned back upright, it settles hanging down again, never flipping over on the way
+            krom.localRotation = Quaternion.Euler(0f, 0f, -90f) * krom.localRotation;
+            for (int i = 0; i < 250; i++)
+            {
+                World.Run(0.02f);
+                Assert.InRange(Tilt(), 0f, 90f);
+            }
             Assert.InRange(Tilt(), 0f, 1f);
         }
         finally { Object.DestroyImmediate(sword); }
@@ -190,6 +196,11 @@ public class VisualTests
                 Assert.Equal(value, v, 1e-4);
                 Assert.Equal(from.a, to.a);
             }
+            // the plug-in's own weapons are tinted too: Thunderfang's trail turns electric blue
+            var own = World.Item("Thunderfang").GetComponentInChildren<MeleeWeaponTrail>(true);
+            Color.RGBToHSV(((Color[])colors.GetValue(own))[0], out float ownHue, out _, out _);
+            Color.RGBToHSV(DaggerEffects.Electric, out float electric, out _, out _);
+            Assert.Equal(electric, ownHue, 1e-4);
         }
         finally { Object.DestroyImmediate(root); }
     }

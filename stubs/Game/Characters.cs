@@ -2,6 +2,7 @@
 // health, damage with its status effect, push, stagger and block, jumps and launches on the stand-in's
 // rigidbodies, equipment, attacks and stamina. Plain host behaviour for the plug-in to run on; not the game.
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -108,7 +109,30 @@ public class Character : MonoBehaviour
         m_currentHealth = m_health;
     }
 
-    protected virtual void Update() => m_seman.Update(Time.deltaTime);
+    protected virtual void Update()
+    {
+        m_seman.Update(Time.deltaTime);
+        UpdateFall();
+    }
+
+    /// <summary>Falls up to this height are safe; each metre beyond costs this much health.</summary>
+    internal const float SafeFallHeight = 4f, FallDamagePerMetre = 10f;
+    private float m_maxAirAltitude;
+
+    /// <summary>Landing from above the safe height hurts, the more the higher, as a Fall hit whose damage
+    /// the status effects modify.</summary>
+    private void UpdateFall()
+    {
+        float y = transform.position.y;
+        if (!IsOnGround()) { m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y); return; }
+        float height = m_maxAirAltitude - y;
+        m_maxAirAltitude = y;
+        if (height <= SafeFallHeight) return;
+        float damage = (height - SafeFallHeight) * FallDamagePerMetre;
+        var hit = new HitData { m_damage = { m_damage = damage }, m_hitType = HitData.HitType.Fall, m_dir = Vector3.down };
+        m_seman.ModifyFallDamage(damage, ref hit.m_damage.m_damage);
+        Damage(hit);
+    }
 
     /// <summary>Applies a hit after the patches ran: block, resistances, health, status effect, push and stagger.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,12 +205,20 @@ public class Humanoid : Character
 
     private ItemDrop.ItemData m_rightItem;
     private ItemDrop.ItemData m_leftItem;
+    private ItemDrop.ItemData m_hiddenRightItem, m_hiddenLeftItem;
+    private VisEquipment m_visEquipment;
     private Attack m_currentAttack;
     private Attack m_previousAttack;
     private float m_attackEnd = -100f;
     private bool m_blocking;
     private float m_blockTimer = -1f;
     private float m_perfectBlockInterval = 0.25f;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_visEquipment = GetComponent<VisEquipment>();
+    }
 
     protected override void Update()
     {
@@ -207,6 +239,8 @@ public class Humanoid : Character
         }
         item.m_equipped = true;
         if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
+        m_hiddenRightItem = m_hiddenLeftItem = null;
+        UpdateVisuals();
     }
 
     public void UnequipItem(ItemDrop.ItemData item)
@@ -216,6 +250,31 @@ public class Humanoid : Character
         if (item == m_leftItem) m_leftItem = null;
         item.m_equipped = false;
         if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
+        UpdateVisuals();
+    }
+
+    /// <summary>Holsters the items in hand: they are unequipped and shown on the back.</summary>
+    public void HideHandItems()
+    {
+        ItemDrop.ItemData right = m_rightItem, left = m_leftItem;
+        UnequipItem(right);
+        UnequipItem(left);
+        m_hiddenRightItem = right ?? m_hiddenRightItem;
+        m_hiddenLeftItem = left ?? m_hiddenLeftItem;
+        UpdateVisuals();
+    }
+
+    /// <summary>Takes the holstered items back in hand.</summary>
+    public void ShowHandItems()
+    {
+        ItemDrop.ItemData right = m_hiddenRightItem, left = m_hiddenLeftItem;
+        EquipItem(right);
+        EquipItem(left);
+    }
+
+    private void UpdateVisuals()
+    {
+        if (m_visEquipment != null) m_visEquipment.SetItems(m_rightItem, m_leftItem, m_hiddenRightItem, m_hiddenLeftItem);
     }
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
@@ -313,7 +372,35 @@ public class BaseAI : MonoBehaviour
         a != null && b != null && a != b && a.GetFaction() != b.GetFaction();
 }
 
+/// <summary>Shows what a character wears under it: an item in hand by its prefab's attach and attach_skin,
+/// a holstered one by its attach_back, made active; a copy goes when its item does.</summary>
 public class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
+
+    private static readonly string[][] SlotParts = { new[] { "attach", "attach_skin" }, new[] { "attach_back" } };
+    private readonly ItemDrop.ItemData[] m_items = new ItemDrop.ItemData[4];
+    private readonly List<GameObject>[] m_shown = { new List<GameObject>(), new List<GameObject>(), new List<GameObject>(), new List<GameObject>() };
+
+    /// <summary>The right and left hand items, then the holstered right and left ones.</summary>
+    internal void SetItems(params ItemDrop.ItemData[] items)
+    {
+        for (int slot = 0; slot < m_items.Length; slot++)
+        {
+            if (items[slot] == m_items[slot]) continue;
+            m_items[slot] = items[slot];
+            m_shown[slot].ForEach(go => Destroy(go));
+            m_shown[slot].Clear();
+            GameObject prefab = items[slot]?.m_dropPrefab;
+            if (prefab == null) continue;
+            foreach (string part in SlotParts[slot / 2])
+            {
+                Transform source = prefab.transform.Find(part);
+                if (source == null) continue;
+                GameObject shown = Instantiate(source.gameObject, transform);
+                shown.SetActive(true);
+                m_shown[slot].Add(shown);
+            }
+        }
+    }
 }

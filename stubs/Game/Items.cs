@@ -178,7 +178,8 @@ public class Attack
     }
 }
 
-/// <summary>An area of effect: on its first frame it hits each character of its owner's enemies within its radius once.</summary>
+/// <summary>An area of effect: on its first frame it hits each character of its owner's enemies within its
+/// radius once; with m_chainObj set it is a chain, striking the enemy nearest to it and jumping on from it.</summary>
 public class Aoe : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
@@ -196,6 +197,9 @@ public class Aoe : MonoBehaviour, IProjectile
     private Character m_owner;
     private int m_level = 1;
     private bool m_done;
+    /// <summary>A chain's characters struck so far and its jumps made, handed on to each jump.</summary>
+    private HashSet<Character> m_struck;
+    private int m_jumps;
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
@@ -211,26 +215,57 @@ public class Aoe : MonoBehaviour, IProjectile
     {
         if (m_done || !m_hitCharacters) return;
         m_done = true;
+        if (m_chainObj != null) { Chain(); return; }
         var hitAlready = new HashSet<Character>();
         foreach (Collider col in Physics.OverlapSphere(transform.position, m_radius, Attack.CharacterMask))
         {
             Character c = col.GetComponentInParent<Character>();
             if (c == null || c.IsDead() || !hitAlready.Add(c) || c == m_owner && !m_hitOwner) continue;
             if (m_owner != null && c != m_owner && (BaseAI.IsEnemy(m_owner, c) ? !m_hitEnemy : !m_hitFriendly)) continue;
-            HitData.DamageTypes damage = m_damage.Clone();
-            damage.Add(m_damagePerLevel, Mathf.Max(0, m_level - 1));
-            Vector3 dir = c.transform.position - transform.position;
-            dir.y = 0f;
-            var hit = new HitData
-            {
-                m_damage = damage, m_point = c.GetCenterPoint(), m_dir = dir.normalized, m_pushForce = m_attackForce,
-                m_dodgeable = m_dodgeable, m_blockable = m_blockable,
-                m_hitType = m_owner != null && m_owner.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
-                m_statusEffectHash = string.IsNullOrEmpty(m_statusEffect) ? 0 : m_statusEffect.GetStableHashCode(),
-            };
-            hit.SetAttacker(m_owner);
-            c.Damage(hit);
+            Hit(c);
         }
+    }
+
+    /// <summary>Strikes the enemy nearest to the chain; then, while jumps are left, an m_chainObj instance
+    /// playing m_chainEffects jumps to the enemy nearest to the struck one that isn't struck yet.</summary>
+    private void Chain()
+    {
+        m_struck ??= new HashSet<Character>();
+        Character target = NearestEnemy(transform.position);
+        if (target == null) return;
+        m_struck.Add(target);
+        Hit(target);
+        Character next = m_jumps < m_chainMaxTargets ? NearestEnemy(target.GetCenterPoint()) : null;
+        if (next == null) return;
+        Aoe jump = Instantiate(m_chainObj, next.GetCenterPoint(), Quaternion.identity).GetComponent<Aoe>();
+        m_chainEffects.Create(next.GetCenterPoint(), Quaternion.identity);
+        if (jump == null) return;
+        jump.m_done = false; // a chain object pointing at itself copies this one, which is done
+        jump.m_owner = m_owner;
+        jump.m_level = m_level;
+        jump.m_struck = m_struck;
+        jump.m_jumps = m_jumps + 1;
+    }
+
+    private Character NearestEnemy(Vector3 from) =>
+        Physics.OverlapSphere(from, m_radius, Attack.CharacterMask).Select(col => col.GetComponentInParent<Character>())
+            .FirstOrDefault(c => c != null && !c.IsDead() && !m_struck.Contains(c) && (m_owner == null || BaseAI.IsEnemy(m_owner, c)));
+
+    private void Hit(Character c)
+    {
+        HitData.DamageTypes damage = m_damage.Clone();
+        damage.Add(m_damagePerLevel, Mathf.Max(0, m_level - 1));
+        Vector3 dir = c.transform.position - transform.position;
+        dir.y = 0f;
+        var hit = new HitData
+        {
+            m_damage = damage, m_point = c.GetCenterPoint(), m_dir = dir.normalized, m_pushForce = m_attackForce,
+            m_dodgeable = m_dodgeable, m_blockable = m_blockable,
+            m_hitType = m_owner != null && m_owner.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit,
+            m_statusEffectHash = string.IsNullOrEmpty(m_statusEffect) ? 0 : m_statusEffect.GetStableHashCode(),
+        };
+        hit.SetAttacker(m_owner);
+        c.Damage(hit);
     }
 }
 
@@ -298,8 +333,9 @@ public class EffectList
             .Select(e => Object.Instantiate(e.m_prefab, basePos, baseRot, baseParent)).ToArray();
 }
 
+/// <summary>A weapon's swing trail: its palette, white fading out, and a blank particles material.</summary>
 public class MeleeWeaponTrail : MonoBehaviour
 {
-    private Color[] _colors = new Color[0];
-    private Material _material;
+    private Color[] _colors = { Color.white, new Color(1f, 1f, 1f, 0f) };
+    private Material _material = Blank.Material("trail_mat", Blank.Particles);
 }

@@ -159,6 +159,7 @@ namespace Host
                 parent = parent.Find(part) ?? new GameObject(part) { transform = { parent = parent } }.transform;
             GameObject blade = Blank.Model(parts.Last(), parent);
             blade.AddComponent<MeshCollider>().sharedMesh = blade.GetComponent<MeshFilter>().sharedMesh;
+            blade.AddComponent<MeleeWeaponTrail>();
             if (lod) AddLod(drop.gameObject, new Renderer[] { blade.GetComponent<MeshRenderer>() });
             return shared;
         }

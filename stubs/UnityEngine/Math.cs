@@ -170,7 +170,7 @@ namespace UnityEngine
         {
             Vector3 axis = Vector3.Cross(from, to);
             float angle = Vector3.Angle(from, to);
-            if (axis.sqrMagnitude < 1e-12f)
+            if (axis.normalized == Vector3.zero) // too short to turn about: parallel or opposite
             {
                 if (angle < 90f) return identity;
                 axis = Vector3.Cross(from, Math.Abs(from.x) < 0.9f ? Vector3.right : Vector3.up);
