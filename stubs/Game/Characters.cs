@@ -1,6 +1,7 @@
-// Stand-in for the game's characters (Character, Humanoid, Player, BaseAI), hits (HitData) and skills:
-// health, damage with its status effect, push, stagger and block, jumps and launches on the stand-in's
-// rigidbodies, equipment, attacks and stamina. Plain host behaviour for the plug-in to run on; not the game.
+// Stand-in for the game's characters (Character, Humanoid, Player, BaseAI, VisEquipment), hits (HitData)
+// and skills: health, damage with its status effect, push, stagger and block, jumps, launches and fall
+// damage on the stand-in's rigidbodies, equipment shown in hand and holstered, attacks and stamina.
+// Plain host behaviour for the plug-in to run on; not the game.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -8,7 +9,7 @@ using UnityEngine;
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows, Farming }
+    public enum SkillType { None, Swords, Knives, Clubs, Blocking, Axes, Unarmed, Farming }
 }
 
 public class HitData
@@ -64,7 +65,7 @@ public class HitData
         public DamageModifier m_modifier;
     }
 
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact }
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall }
 
     public DamageTypes m_damage;
     public Vector3 m_point;
@@ -86,7 +87,7 @@ public class HitData
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+    public enum Faction { Players, ForestMonsters, Boss }
 
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;

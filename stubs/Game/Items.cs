@@ -1,5 +1,5 @@
 // Stand-in for the game's items and attacks: ItemDrop with its ItemData and SharedData, Attack (melee
-// hits, projectiles, spawn on trigger and on hit), IProjectile, Aoe, Projectile, TimedDestruction,
+// hits, projectiles, spawn on trigger and on hit), IProjectile, Aoe (areas and chains), Projectile, TimedDestruction,
 // EffectList and MeleeWeaponTrail. Plain host behaviour for the plug-in to run on; not the game.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool }
+        public enum ItemType { Material, OneHandedWeapon, Shield, TwoHandedWeapon, Tool }
 
         public SharedData m_shared = new SharedData();
         public int m_quality = 1;
@@ -83,7 +83,7 @@ public class ItemDrop : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
 
     internal const int ChainLevels = 3;
     /// <summary>The layers characters are hit on.</summary>

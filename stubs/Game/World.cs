@@ -137,10 +137,8 @@ public class ZoneSystem : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() => instance = this;
+    private void Start() { }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -179,7 +177,7 @@ public class PieceTable : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Feasts, Food, Meads }
+    public enum PieceCategory { Misc, Furniture }
 
     [Serializable]
     public class Requirement
@@ -223,7 +221,6 @@ public class WearNTear : MonoBehaviour
     private void Awake() => m_healthNow = m_health;
 
     public float GetHealth() => m_healthNow;
-    public void Damage(HitData hit) => ApplyDamage(hit.GetTotalDamage());
 
     /// <summary>Takes damage off the piece's health; at none left the piece breaks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -238,7 +235,7 @@ public class WearNTear : MonoBehaviour
 
 public class Container : MonoBehaviour
 {
-    public enum PrivacySetting { Private, Group, Public }
+    public enum PrivacySetting { Private, Public }
     public string m_name = "Container";
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public int m_width = 3;

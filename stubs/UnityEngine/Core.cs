@@ -10,9 +10,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
     public class Object
     {
         private static int nextId;
@@ -107,7 +104,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
     }
@@ -164,7 +160,7 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => Engine.ScheduleInvoke(this, methodName, time);
     }
 
-    public enum Space { World, Self }
+    public enum Space { Self }
 
     public sealed class Transform : Component, IEnumerable
     {
@@ -175,7 +171,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root => parentT == null ? this : parentT.root;
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -248,12 +243,8 @@ namespace UnityEngine
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
 
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            Quaternion turn = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = localRotation * turn;
-            else rotation = turn * rotation;
-        }
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) =>
+            localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
     }
 
     /// <summary>The player loop and object life cycle of the stand-in engine.</summary>
@@ -267,9 +258,6 @@ namespace UnityEngine
         private static readonly List<(float at, MonoBehaviour target, string method)> invokes = new List<(float, MonoBehaviour, string)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>Errors thrown by behaviours during the loop, as Unity logs them and goes on.</summary>
-        public static readonly List<Exception> Errors = new List<Exception>();
-
         internal static void Track(Component c) => all.Add(c);
 
         internal static IEnumerable<T> Live<T>() where T : Component =>
@@ -279,9 +267,7 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Time.deltaTime = dt;
-            Time.fixedDeltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             List<Component> running = all.Where(Running).ToList();
             foreach (Component c in running) if (Running(c) && started.Add(c)) Send(c, "Start");
             foreach (Component c in running) if (Running(c)) Send(c, "Update");
@@ -311,7 +297,6 @@ namespace UnityEngine
             try { m.Invoke(c, null); }
             catch (TargetInvocationException e)
             {
-                Errors.Add(e.InnerException);
                 Console.Error.WriteLine($"[Error  : Unity] {c.GetType().Name}.{message}: {e.InnerException}");
             }
         }
@@ -435,8 +420,8 @@ namespace UnityEngine
                 {
                     if (f.IsNotSerialized || f.IsInitOnly) continue;
                     // The stand-ins' own components keep all their state (Unity's native ones do);
-                    // scripts keep what Unity serializes: public and [SerializeField] fields.
-                    bool serialized = t.Assembly == Own || f.IsPublic || f.IsDefined(typeof(SerializeField));
+                    // scripts keep what Unity serializes: their public fields.
+                    bool serialized = t.Assembly == Own || f.IsPublic;
                     if (serialized) f.SetValue(to, CopyValue(f.GetValue(from), map));
                 }
         }

@@ -54,7 +54,6 @@ namespace UnityEngine
         public bool useGravity = true;
         public bool isKinematic;
         public Vector3 linearVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
     }
 
     public static class LayerMask

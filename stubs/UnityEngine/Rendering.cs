@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's rendering data: meshes, materials with their shader's properties,
 // textures, renderers with property blocks, lights, LOD groups and particle systems (whose modules write
-// through to their system), plus AssetBundle (reading the plain-text placeholder bundle), PlayerPrefs and
-// Debug. Nothing is drawn. Not Unity.
+// through to their system), plus AssetBundle (reading the plain-text placeholder bundle) and PlayerPrefs.
+// Nothing is drawn. Not Unity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -93,7 +93,7 @@ namespace UnityEngine
     public class Texture : Object { }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
 
     public class Texture2D : Texture
     {
@@ -186,7 +186,7 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour { }
 
-    public enum GradientMode { Blend, Fixed }
+    public enum GradientMode { Blend }
 
     [Serializable]
     public struct GradientColorKey
@@ -348,12 +348,5 @@ namespace UnityEngine
         private static readonly Dictionary<string, string> values = new Dictionary<string, string>();
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out string v) ? v : defaultValue;
         public static void SetString(string key, string value) => values[key] = value;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 }
