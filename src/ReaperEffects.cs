@@ -86,8 +86,10 @@ namespace Runeforged
                     v => imp.OnlyOnGround = v);
                 s.Bind("Recoil Thrust Cooldown", imp.Cooldown, "Seconds between two thrusts. The secondary attack still swings during the cooldown.", v => imp.Cooldown = v);
             }
-            // Changes the shared status effect's duration. 0 turns the immunity off.
-            if (noFall != null) s.Bind("Recoil Thrust No Fall Damage Seconds", noFall.m_ttl, "Seconds without fall damage after a thrust (0 = off).", v => noFall.m_ttl = v);
+            // Changes the shared status effect's duration. 0 turns the immunity off: an effect of
+            // duration 0 would never end, so the thrust then adds none.
+            if (noFall != null) s.Bind("Recoil Thrust No Fall Damage Seconds", noFall.m_ttl, "Seconds without fall damage after a thrust (0 = off).",
+                v => { noFall.m_ttl = v; if (thrust != null) thrust.GetComponent<Impulso>().NoFallEffect = v > 0f ? NoFallName : null; });
             if (cut != null && cut.GetComponent<CorteSombrio>() is { } c)
             {
                 s.Bind("Dimensional Cut On Combo Hit", c.OnComboHit, "Which hit of the primary combo throws the cut (the combo has 3 hits; 0 = every hit).", v => c.OnComboHit = v, new AcceptableValueRange<int>(0, 3));

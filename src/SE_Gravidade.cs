@@ -31,10 +31,12 @@ namespace Runeforged
         public override void UpdateStatusEffect(float dt)
         {
             base.UpdateStatusEffect(dt);
-            // Recomputed every tick, so a settings change also reaches curses already running.
-            m_speedModifier = -SlowPercent / 100f;
+            // Recomputed every tick from the registered curse (this one is the status-effect manager's
+            // copy of it), so a settings change also reaches curses already running.
+            SE_Gravidade curse = (ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(NameHash()) as SE_Gravidade : null) ?? this;
+            m_speedModifier = -curse.SlowPercent / 100f;
             if (zanim != null)
-                zanim.SetSpeed(1f - AnimationSlowPercent / 100f);
+                zanim.SetSpeed(1f - curse.AnimationSlowPercent / 100f);
         }
 
         public override void Stop()

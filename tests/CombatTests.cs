@@ -158,6 +158,21 @@ public class CombatTests : IDisposable
     }
 
     [Fact]
+    public void HeavyGravitySettingsReachACurseAlreadyRunning()
+    {
+        Equip("Starcrusher");
+        Humanoid c = Spawn(1.5f);
+        Swing(c);
+        Set("Starcrusher", "Heavy Gravity Slow Percent", 25f);
+        Set("Starcrusher", "Heavy Gravity Animation Slow Percent", 55f);
+        World.Run(0.02f);
+        float speed = 1f;
+        c.GetSEMan().ApplyStatusEffectSpeedMods(ref speed);
+        Assert.Equal(0.75f, speed, 3);
+        Assert.Equal(0.45f, c.GetComponent<ZSyncAnimation>().GetSpeed(), 3);
+    }
+
+    [Fact]
     public void ImplosionPullsEnemiesToTheImpactAndBossesOnlyWhenSet()
     {
         Equip("Starcrusher");
@@ -221,6 +236,18 @@ public class CombatTests : IDisposable
         World.Run(2.9f);
         Assert.True(P.IsOnGround());
         Assert.Equal(P.GetMaxHealth(), P.GetHealth());
+    }
+
+    [Fact]
+    public void RecoilThrustGivesNoEclipseFlightWhenItsSecondsAreZero()
+    {
+        Set("Eclipse Reaper", "Recoil Thrust No Fall Damage Seconds", 0f);
+        Set("Eclipse Reaper", "Recoil Thrust Up", 14f);
+        Equip("EclipseReaper");
+        Assert.True(P.StartAttack(null, true));
+        Assert.False(P.GetSEMan().HaveStatusEffect(EclipseFlight));
+        World.Run(2.9f);
+        Assert.True(P.GetHealth() < P.GetMaxHealth()); // the landing from 10 m hurts
     }
 
     [Fact]
