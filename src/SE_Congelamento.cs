@@ -21,10 +21,13 @@ namespace Runeforged
         public override void Setup(Character character)
         {
             base.Setup(character);
-            // The first hit is stack 1 and only slows. Setup never freezes, so a StacksToFreeze of
-            // 1 freezes on the second hit.
+            // The first hit is stack 1: it slows, and freezes at once when StacksToFreeze is 1.
             stacks = 1;
             m_speedModifier = SlowPerStack * stacks;
+            if (stacks >= StacksToFreeze)
+            {
+                Freeze();
+            }
         }
 
         public override void ResetTime()

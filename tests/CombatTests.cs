@@ -85,6 +85,19 @@ public class CombatTests : IDisposable
     }
 
     [Fact]
+    public void FrostbiteHitsToFreezeOneFreezesOnTheFirstHit()
+    {
+        Set("Rimeheart", "Frozen Kings Wrath Chance", 0f);
+        Set("Rimeheart", "Frostbite Hits To Freeze", 1);
+        Equip("Rimeheart");
+        Humanoid c = Spawn(1.5f);
+        Swing(c);
+        var frostbite = (SE_Congelamento)c.GetSEMan().GetStatusEffect(Frostbite);
+        Assert.Equal("*", frostbite.GetIconText());
+        Assert.Equal(-0.85f, frostbite.m_speedModifier);
+    }
+
+    [Fact]
     public void FrostbiteFreezeStaggersOnceAndAHitWhileFrozenAddsNoStack()
     {
         Humanoid c = Spawn(10f);
