@@ -104,7 +104,8 @@ namespace Runeforged
             daggerMesh = skoll?.GetComponent<MeshFilter>()?.sharedMesh;
             Material daggerMaterial = skoll?.GetComponent<MeshRenderer>()?.sharedMaterial;
 
-            if (skoll != null) skoll.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            // The turn is also the base rotation that the model settings start from, so they keep it.
+            if (skoll != null) skoll.localRotation = RuneforgedPlugin.Items.Find(i => i.PrefabName == ItemName).MeshBaseRotation = Quaternion.Euler(90f, 0f, 0f);
 
             if (tip != null && daggerMesh != null)
             {

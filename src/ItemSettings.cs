@@ -333,7 +333,8 @@ namespace Runeforged
 
             if (Item.Shape != null)
                 Bind("Blade Width", Item.BladeWidth, "Width of the blade of " + item + " only (1 = as modelled). The hilt, guard and amulet keep their shape.",
-                    v => Item.Shape.SetWidth(v), new AcceptableValueRange<float>(0.5f, 3f));
+                    // The skinned copies in the fists are rebuilt from their reshaped blades.
+                    v => { Item.Shape.SetWidth(v); DaggerEffects.RebuildSkinned(); GauntletEffects.RebuildSkinned(); }, new AcceptableValueRange<float>(0.5f, 3f));
 
             // Bounded to 1..10, the same range as the station level.
             Bind("Max Upgrade Level", shared.m_maxQuality, "Highest upgrade level of " + item + ".", v => Shared.m_maxQuality = v, new AcceptableValueRange<int>(1, 10));

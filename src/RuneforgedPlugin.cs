@@ -223,7 +223,7 @@ namespace Runeforged
             configWatcher = new FileSystemWatcher(Path.GetDirectoryName(Config.ConfigFilePath),
                                                   Path.GetFileName(Config.ConfigFilePath))
             {
-                NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite,
+                NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.FileName,
                 IncludeSubdirectories = false,
             };
             // Watcher events arrive off the main thread. They only set the volatile flag, and
@@ -231,6 +231,7 @@ namespace Runeforged
             // reload.
             configWatcher.Changed += (_, __) => configChanged = true;
             configWatcher.Created += (_, __) => configChanged = true;
+            configWatcher.Renamed += (_, __) => configChanged = true;
             configWatcher.EnableRaisingEvents = true;
         }
 

@@ -333,11 +333,12 @@ namespace Runeforged
             if (owner == null) return;
             var center = transform.position;
             var effectHash = string.IsNullOrEmpty(StatusEffect) ? 0 : StatusEffect.GetStableHashCode();
+            var pulled = new HashSet<Character>();
 
             foreach (var col in Physics.OverlapSphere(center, Radius, mask))
             {
                 var c = col.GetComponentInParent<Character>();
-                if (c == null || c == owner || c.IsDead()) continue;
+                if (c == null || c == owner || c.IsDead() || !pulled.Add(c)) continue;
                 if (!BaseAI.IsEnemy(owner, c)) continue;
                 if (c.IsBoss() && !PullBosses) continue;
 

@@ -190,6 +190,7 @@ public class CombatTests : IDisposable
     {
         Equip("Starcrusher");
         Humanoid c = Spawn(5f), boss = Spawn(1f, -4f, "Eikthyr", 500f);
+        c.gameObject.AddComponent<SphereCollider>(); // a second collider: still one pull
         Assert.True(P.StartAttack(null, false)); // the slam lands 1 m ahead, at (0, 0, 1)
         // pull = distance x 3.2 x mass / 2.5, as a push of -pull over the creature's mass of 10
         Assert.Equal(new Vector3(0f, 0f, -4f * 3.2f * 10f / 2.5f / 10f), c.GetVelocity());

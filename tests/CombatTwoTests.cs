@@ -203,6 +203,11 @@ public class CombatTwoTests : IDisposable
         Vector3[] reversed = mesh.vertices;
         Assert.Contains(Enumerable.Range(0, after.Length / 2), i => reversed[i] != after[i]);
         Assert.All(Enumerable.Range(after.Length / 2, after.Length / 2), i => Assert.True(reversed[i] == after[i]));
+        // a wider blade reaches the daggers in both fists
+        Set("Thunderfang", "Blade Width", 2f);
+        Vector3[] wider = mesh.vertices;
+        Assert.Contains(Enumerable.Range(0, after.Length / 2), i => wider[i] != reversed[i]);
+        Assert.Contains(Enumerable.Range(after.Length / 2, after.Length / 2), i => wider[i] != reversed[i]);
 
         GameObject aura = skin.Find("Runeforged_AuraTrovao").gameObject;
         Assert.True(aura.activeSelf);
@@ -319,6 +324,8 @@ public class CombatTwoTests : IDisposable
         Vector3[] flipped = mesh.vertices;
         // turned about the bone's up axis: x and z change sign, y stays
         Assert.All(Enumerable.Range(0, before.Length), i => Assert.True(flipped[i] == new Vector3(-bigger[i].x, bigger[i].y, -bigger[i].z)));
+        Set("Crimson Fury", "Blade Width", 2f);
+        Assert.Contains(Enumerable.Range(0, before.Length), i => mesh.vertices[i] != flipped[i]);
     }
 
     [Fact]

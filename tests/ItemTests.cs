@@ -46,6 +46,9 @@ public class ItemTests
         // the pendant shows only from stage IV on
         Assert.NotNull(World.Item("Bloodheart4").transform.Find("attach/Krom/Pingente").GetComponent<Pendulo>());
         Assert.Null(World.Item("Bloodheart1").transform.Find("attach/Krom/Pingente"));
+        // Thunderfang's first dagger keeps its turn, lying as a pair with the second
+        Transform skoll = World.Item("Thunderfang").transform.Find("attach/skoll");
+        Assert.InRange(Quaternion.Angle(Quaternion.Euler(90f, 0f, 0f), skoll.localRotation), 0f, 0.1f);
         HitData.DamageTypes damage = World.Shared("Rimeheart").m_damages;
         Assert.Equal((150f, 70f, 15f), (damage.m_slash, damage.m_frost, damage.m_fire));
         Assert.Equal(110f, World.Shared("SurtShield").m_blockPower);

@@ -150,6 +150,12 @@ public class SettingsTests
             for (int i = 0; i < 250 && damages().m_slash != 200f; i++) { World.Run(0.02f); Thread.Sleep(20); }
             Assert.Equal(200f, damages().m_slash);
             Assert.Contains("Config reloaded", World.Log.Substring(logged));
+            // an editor that saves to another file and moves it over the .cfg, once the reload's own save has settled
+            for (int i = 0; i < 25; i++) { World.Run(0.02f); Thread.Sleep(20); }
+            File.WriteAllText(path + ".tmp", text.Substring(0, at) + "Slash Damage = 210" + text.Substring(at + 18));
+            File.Move(path + ".tmp", path, true);
+            for (int i = 0; i < 250 && damages().m_slash != 210f; i++) { World.Run(0.02f); Thread.Sleep(20); }
+            Assert.Equal(210f, damages().m_slash);
         }
         finally
         {
