@@ -114,22 +114,22 @@ namespace Runeforged
         internal static string DescribeSword(bool pt)
         {
             List<string> lines = new List<string>();
-            lines.Add(pt ? $"{"<color=#FF8A3C>"}Lâmina Incandescente{"</color>"}: cada golpe aquece a lâmina (até {MaxHeat} cargas, +{HeatFirePerCharge:0.#} de fogo por carga). Arrefece {HeatSeconds:0.#} s depois do último golpe."
-                : $"{"<color=#FF8A3C>"}Incandescent Blade{"</color>"}: every hit heats the blade (up to {MaxHeat} charges, +{HeatFirePerCharge:0.#} fire each). It cools {HeatSeconds:0.#} s after the last hit.");
+            lines.Add(pt ? $"<color=#FF8A3C>Lâmina Incandescente</color>: cada golpe aquece a lâmina (até {MaxHeat} cargas, +{HeatFirePerCharge:0.#} de fogo por carga). Arrefece {HeatSeconds:0.#} s depois do último golpe."
+                : $"<color=#FF8A3C>Incandescent Blade</color>: every hit heats the blade (up to {MaxHeat} charges, +{HeatFirePerCharge:0.#} fire each). It cools {HeatSeconds:0.#} s after the last hit.");
             if (strike != null)
             {
                 FendaVazio slash = strike.GetComponent<FendaVazio>();
                 if (slash != null)
                 {
                     // Length is rounded to whole metres here.
-                    lines.Add(pt ? $"{"<color=#FF8A3C>"}Golpe de Surt{"</color>"} (ataque secundário): erupções de lava correm {slash.Speed * slash.Life:0} m à tua frente."
-                        : $"{"<color=#FF8A3C>"}Surt's Strike{"</color>"} (secondary attack): lava eruptions run {slash.Speed * slash.Life:0} m in front of you.");
+                    lines.Add(pt ? $"<color=#FF8A3C>Golpe de Surt</color> (ataque secundário): erupções de lava correm {slash.Speed * slash.Life:0} m à tua frente."
+                        : $"<color=#FF8A3C>Surt's Strike</color> (secondary attack): lava eruptions run {slash.Speed * slash.Life:0} m in front of you.");
                 }
             }
             if (HeirOfSurt)
             {
-                lines.Add(pt ? $"{"<color=#FF8A3C>"}Herdeiro de Surt{"</color>"} (com o Escudo da Forja de Surt): um parry perfeito põe a lâmina no calor máximo."
-                    : $"{"<color=#FF8A3C>"}Heir of Surt{"</color>"} (with Surt's Forge Shield): a perfect parry sets the blade to full heat.");
+                lines.Add(pt ? "<color=#FF8A3C>Herdeiro de Surt</color> (com o Escudo da Forja de Surt): um parry perfeito põe a lâmina no calor máximo."
+                    : "<color=#FF8A3C>Heir of Surt</color> (with Surt's Forge Shield): a perfect parry sets the blade to full heat.");
             }
             return string.Join("\n", lines);
         }
@@ -159,18 +159,18 @@ namespace Runeforged
             List<string> lines = new List<string>();
             if (BreathFire > 0f)
             {
-                lines.Add(pt ? $"{"<color=#FF8A3C>"}Sopro da Forja{"</color>"}: um parry perfeito liberta um cone de fogo à tua frente ({BreathRange:0.#} m)."
-                    : $"{"<color=#FF8A3C>"}Forge Breath{"</color>"}: a perfect parry releases a cone of fire in front of you ({BreathRange:0.#} m).");
+                lines.Add(pt ? $"<color=#FF8A3C>Sopro da Forja</color>: um parry perfeito liberta um cone de fogo à tua frente ({BreathRange:0.#} m)."
+                    : $"<color=#FF8A3C>Forge Breath</color>: a perfect parry releases a cone of fire in front of you ({BreathRange:0.#} m).");
             }
             if (CoreFire > 0f)
             {
-                lines.Add(pt ? $"{"<color=#FF8A3C>"}Núcleo Carregado{"</color>"}: cada golpe bloqueado carrega o magma. Com {CoreChargesNeeded} cargas, o bloqueio seguinte explode em fogo à tua volta."
-                    : $"{"<color=#FF8A3C>"}Charged Core{"</color>"}: every blocked hit charges the magma. With {CoreChargesNeeded} charges, the next block bursts in fire around you.");
+                lines.Add(pt ? $"<color=#FF8A3C>Núcleo Carregado</color>: cada golpe bloqueado carrega o magma. Com {CoreChargesNeeded} cargas, o bloqueio seguinte explode em fogo à tua volta."
+                    : $"<color=#FF8A3C>Charged Core</color>: every blocked hit charges the magma. With {CoreChargesNeeded} charges, the next block bursts in fire around you.");
             }
             if (HeirOfSurt)
             {
-                lines.Add(pt ? $"{"<color=#FF8A3C>"}Herdeiro de Surt{"</color>"} (com a Espada da Forja de Surt): um parry perfeito põe a lâmina no calor máximo."
-                    : $"{"<color=#FF8A3C>"}Heir of Surt{"</color>"} (with Surt's Forge Sword): a perfect parry sets the blade to full heat.");
+                lines.Add(pt ? "<color=#FF8A3C>Herdeiro de Surt</color> (com a Espada da Forja de Surt): um parry perfeito põe a lâmina no calor máximo."
+                    : "<color=#FF8A3C>Heir of Surt</color> (with Surt's Forge Sword): a perfect parry sets the blade to full heat.");
             }
             return string.Join("\n", lines);
         }

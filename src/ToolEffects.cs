@@ -64,8 +64,8 @@ namespace Runeforged
                     // Reads the live modifier back, so the text follows the config. 0% yields an
                     // empty line.
                     int pct = lightFall != null ? Mathf.RoundToInt(-lightFall.m_fallDamageModifier * 100f) : 0;
-                    return pct > 0 ? (pt ? $"{"<color=#FFD15C>"}Queda Leve{"</color>"}: -{pct}% de dano de queda enquanto o seguras."
-                        : $"{"<color=#FFD15C>"}Light Fall{"</color>"}: -{pct}% fall damage while you hold it.") : "";
+                    return pct > 0 ? (pt ? $"<color=#FFD15C>Queda Leve</color>: -{pct}% de dano de queda enquanto o seguras."
+                        : $"<color=#FFD15C>Light Fall</color>: -{pct}% fall damage while you hold it.") : "";
                 } };
         }
 

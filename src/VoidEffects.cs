@@ -231,8 +231,8 @@ namespace Runeforged
                 var imp = implosion.GetComponent<Implosao>();
                 if (imp != null)
                     texts.Add(pt
-                        ? $"{"<color=#B07CFF>"}Implosão{"</color>"} (ataque principal): a pancada no chão puxa todos os inimigos a {imp.Radius:0.#} m para o impacto."
-                        : $"{"<color=#B07CFF>"}Implosion{"</color>"} (primary attack): the slam pulls every enemy within {imp.Radius:0.#} m into the impact.");
+                        ? $"<color=#B07CFF>Implosão</color> (ataque principal): a pancada no chão puxa todos os inimigos a {imp.Radius:0.#} m para o impacto."
+                        : $"<color=#B07CFF>Implosion</color> (primary attack): the slam pulls every enemy within {imp.Radius:0.#} m into the impact.");
             }
 
             if (rift != null)
@@ -240,14 +240,14 @@ namespace Runeforged
                 var r = rift.GetComponent<FendaVazio>();
                 if (r != null)
                     texts.Add(pt
-                        ? $"{"<color=#B07CFF>"}Fenda do Vazio{"</color>"} (ataque secundário): a pancada rasga o chão por {r.Speed * r.Life:0} m à tua frente e atira os inimigos ao ar."
-                        : $"{"<color=#B07CFF>"}Void Rift{"</color>"} (secondary attack): the slam tears the ground for {r.Speed * r.Life:0} m in front of you and throws enemies into the air.");
+                        ? $"<color=#B07CFF>Fenda do Vazio</color> (ataque secundário): a pancada rasga o chão por {r.Speed * r.Life:0} m à tua frente e atira os inimigos ao ar."
+                        : $"<color=#B07CFF>Void Rift</color> (secondary attack): the slam tears the ground for {r.Speed * r.Life:0} m in front of you and throws enemies into the air.");
             }
 
             if (gravity != null)
                 texts.Add(pt
-                    ? $"{"<color=#B07CFF>"}Gravidade Pesada{"</color>"}: cada golpe deixa o inimigo {gravity.SlowPercent:0}% mais lento e {gravity.AnimationSlowPercent:0}% mais pesado a atacar durante {gravity.m_ttl:0.#} s."
-                    : $"{"<color=#B07CFF>"}Heavy Gravity{"</color>"}: every hit makes the enemy {gravity.SlowPercent:0}% slower and {gravity.AnimationSlowPercent:0}% heavier to attack for {gravity.m_ttl:0.#} s.");
+                    ? $"<color=#B07CFF>Gravidade Pesada</color>: cada golpe deixa o inimigo {gravity.SlowPercent:0}% mais lento e {gravity.AnimationSlowPercent:0}% mais pesado a atacar durante {gravity.m_ttl:0.#} s."
+                    : $"<color=#B07CFF>Heavy Gravity</color>: every hit makes the enemy {gravity.SlowPercent:0}% slower and {gravity.AnimationSlowPercent:0}% heavier to attack for {gravity.m_ttl:0.#} s.");
 
             return string.Join("\n", texts);
         }
