@@ -280,9 +280,8 @@ namespace Runeforged
                     // each copy once.
                     if (!tinted.TryGetValue(mats[i], out Material own))
                     {
-                        Material copy = new Material(mats[i]);
-                        copy.name = mats[i].name + "_rf_gold";
-                        own = copy;
+                        own = new Material(mats[i]);
+                        own.name = mats[i].name + "_rf_gold";
                         tinted[mats[i]] = own;
                         gilded.Add(own);
                     }
@@ -293,8 +292,7 @@ namespace Runeforged
                 rend.sharedMaterials = mats;
             }
             log.LogInfo(string.Format("Sealed Chest: {0} material(s) gilded ({1})", gilded.Count,
-                string.Join(", ", System.Linq.Enumerable.Distinct(
-                    System.Linq.Enumerable.Select(gilded, m => m.shader != null ? m.shader.name : "?")))));
+                string.Join(", ", gilded.Select(m => m.shader != null ? m.shader.name : "?").Distinct())));
             // Applies the current colours to the new copies; later changes call ApplyGold again.
             ApplyGold();
         }

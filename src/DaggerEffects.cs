@@ -273,7 +273,7 @@ namespace Runeforged
             // the right look and its mirror for the left hand; flip turns a dagger
             // around its up axis, reverse around its forward axis
 
-            Quaternion right = Quaternion.LookRotation(Vector3.forward, Vector3.left) * Quaternion.identity;
+            Quaternion right = Quaternion.LookRotation(Vector3.forward, Vector3.left);
             Quaternion left = Quaternion.LookRotation(Vector3.forward, Vector3.right);
             // The factors are multiplied on the right, so each turn happens in the dagger's own
             // frame, and the flip comes before the reverse.

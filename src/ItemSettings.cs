@@ -351,13 +351,12 @@ namespace Runeforged
 
             foreach (DamageField field in DamageFields)
             {
-                DamageField f = field;
                 // Set changes a copy of the damage set and returns it, so the result must be
                 // assigned back to Shared.
                 Bind(field.Name + " Damage", field.Get(shared.m_damages), field.Name + " damage dealt by " + item + ".",
-                    v => Shared.m_damages = f.Set(Shared.m_damages, v), null);
+                    v => Shared.m_damages = field.Set(Shared.m_damages, v), null);
                 Bind(field.Name + " Damage Per Level", field.Get(shared.m_damagesPerLevel), field.Name + " damage added per upgrade level of " + item + ".",
-                    v => Shared.m_damagesPerLevel = f.Set(Shared.m_damagesPerLevel, v), null);
+                    v => Shared.m_damagesPerLevel = field.Set(Shared.m_damagesPerLevel, v), null);
             }
         }
 

@@ -58,8 +58,7 @@ namespace Runeforged
             imp.Fx = burstFx; imp.NoFallEffect = NoFallName;
             PrefabManager.Instance.AddPrefab(thrust);
 
-            HitData.DamageTypes hits = new() { m_slash = 130, m_spirit = 30 };
-            cut = BloodEffects.MakeCrescentCut(CutName, hits, new HitData.DamageTypes { m_slash = 6 }, null, Eclipse, 3, log);
+            cut = BloodEffects.MakeCrescentCut(CutName, new HitData.DamageTypes { m_slash = 130, m_spirit = 30 }, new HitData.DamageTypes { m_slash = 6 }, null, Eclipse, 3, log);
         }
 
         internal static void Apply(CustomItem item, ManualLogSource log)

@@ -20,7 +20,7 @@ namespace Runeforged
             if (hit == null || VoidEffects.OwnHit) return;
             var player = Player.m_localPlayer;
             if (player == null || hit.GetAttacker() != player) return;
-            var weapon = ((Humanoid)player).GetCurrentWeapon();
+            var weapon = player.GetCurrentWeapon();
             if (weapon?.m_dropPrefab == null || weapon.m_dropPrefab.name != VoidEffects.ItemName) return;
 
             // At the default 0.25, about three hits in four lose their stagger.

@@ -18,10 +18,9 @@ namespace Runeforged
                 __instance != Player.m_localPlayer) return true;
 
             Player p = (Player)__instance;
-            ItemDrop.ItemData weapon = ((Humanoid)p).GetCurrentWeapon();
-            // Matched by the drop prefab's name, which has to stay equal to
-            // DaggerEffects.ItemName.
-            if (weapon?.m_dropPrefab == null || weapon.m_dropPrefab.name != "Thunderfang") return true;
+            ItemDrop.ItemData weapon = p.GetCurrentWeapon();
+            // Matched by the drop prefab's name.
+            if (weapon?.m_dropPrefab == null || weapon.m_dropPrefab.name != DaggerEffects.ItemName) return true;
             if (!p.IsOnGround() || p.InAttack() || p.InDodge() || p.IsSwimming()) return true;
 
             Vector3 v = p.GetVelocity();
