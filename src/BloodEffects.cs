@@ -73,15 +73,15 @@ namespace Runeforged
                 Requirements = new[] { new Req("Bloodheart4", 1, 0), new Req("Gold", 20, 10), new Req("OrbThunderBlood", 1), new Req("TrophyJotunWarrior", 1) } },
         };
 
-        // Executioner threshold per stage id: hits on creatures at or below this
+        // The Executioner threshold each stage starts with: hits on creatures at or below this
         // fraction of health are fatal.
-        internal const float ExecuteThreshold = 0.05f;
+        internal const float DefaultExecutionThreshold = 0.05f;
         /// <summary>
         /// Only stages with Execution (4 and 5) get an entry, keyed by Id. BindSettings overwrites
         /// these values, so they must stay fractions (0.05 = 5%).
         /// </summary>
         internal static readonly Dictionary<string, float> ExecutionThreshold =
-            Stages.Where(s => s.Execution).ToDictionary(s => s.Id, s => ExecuteThreshold);
+            Stages.Where(s => s.Execution).ToDictionary(s => s.Id, s => DefaultExecutionThreshold);
 
         private static GameObject shadowCut;
         internal static GameObject BloodVfx;
@@ -407,12 +407,12 @@ namespace Runeforged
             else log.LogWarning(s.Id + ": reference weapon " + s.StatsFrom + " not found, keeping the Frostfire's block/durability");
 
             // blood impact splash (overrides the base sword's hit vfx)
-            var goldBlood = Find<GameObject>("THSwordSlayerBlood")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
-            if (goldBlood != null)
+            var slayerBlood = Find<GameObject>("THSwordSlayerBlood")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
+            if (slayerBlood != null)
             {
-                shared.m_hitEffect = goldBlood.m_hitEffect;
-                shared.m_attack.m_hitEffect = goldBlood.m_attack.m_hitEffect;
-                shared.m_secondaryAttack.m_hitEffect = goldBlood.m_secondaryAttack.m_hitEffect;
+                shared.m_hitEffect = slayerBlood.m_hitEffect;
+                shared.m_attack.m_hitEffect = slayerBlood.m_attack.m_hitEffect;
+                shared.m_secondaryAttack.m_hitEffect = slayerBlood.m_secondaryAttack.m_hitEffect;
             }
 
             // Chance 1 means every hit re-applies the bleed. Each re-application refreshes it and

@@ -99,7 +99,7 @@ namespace Runeforged
             // ---- visual world prefab ----
             // both daggers of the world prefab share the first one's mesh and material
             Transform skoll = prefab.transform.Find("attach/skoll");
-            Transform tip = prefab.transform.Find("attach/hatti");
+            Transform hatti = prefab.transform.Find("attach/hatti");
 
             daggerMesh = skoll?.GetComponent<MeshFilter>()?.sharedMesh;
             Material daggerMaterial = skoll?.GetComponent<MeshRenderer>()?.sharedMaterial;
@@ -107,15 +107,15 @@ namespace Runeforged
             // The turn is also the base rotation that the model settings start from, so they keep it.
             if (skoll != null) skoll.localRotation = RuneforgedPlugin.Items.Find(i => i.PrefabName == ItemName).MeshBaseRotation = Quaternion.Euler(90f, 0f, 0f);
 
-            if (tip != null && daggerMesh != null)
+            if (hatti != null && daggerMesh != null)
             {
-                tip.GetComponent<MeshFilter>().sharedMesh = daggerMesh;
-                tip.GetComponent<MeshRenderer>().sharedMaterials = new Material[] { daggerMaterial };
+                hatti.GetComponent<MeshFilter>().sharedMesh = daggerMesh;
+                hatti.GetComponent<MeshRenderer>().sharedMaterials = new Material[] { daggerMaterial };
 
-                tip.localPosition = new Vector3(0.09f, 0f, 0f);
-                tip.localRotation = Quaternion.Euler(90f, 0f, 180f);
+                hatti.localPosition = new Vector3(0.09f, 0f, 0f);
+                hatti.localRotation = Quaternion.Euler(90f, 0f, 180f);
 
-                BoxCollider box = tip.GetComponent<BoxCollider>();
+                BoxCollider box = hatti.GetComponent<BoxCollider>();
                 if (box != null)
                 {
                     // The collider is sized to the borrowed mesh so it matches the dagger now
@@ -124,7 +124,7 @@ namespace Runeforged
                     box.size = daggerMesh.bounds.size;
                 }
 
-                tip.gameObject.AddComponent<Faisca>();
+                hatti.gameObject.AddComponent<Faisca>();
             }
 
             skoll?.gameObject.AddComponent<Faisca>();
@@ -406,23 +406,23 @@ namespace Runeforged
         /// </summary>
         internal static string Describe(bool pt)
         {
-            var b = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             if (chain != null && shared != null)
             {
                 var aoe = chain.GetComponent<Aoe>();
                 if (aoe != null)
                 {
                     float chance = shared.m_attack.m_spawnOnHitChance * 100f;
-                    b.Add(pt
+                    lines.Add(pt
                         ? $"<color=#7FB2FF>Corrente de Trovão</color>: {chance:0.#}% dos golpes chamam um raio que salta entre até {aoe.m_chainMaxTargets} inimigos."
                         : $"<color=#7FB2FF>Chain Lightning</color>: {chance:0.#}% of hits call lightning that jumps between up to {aoe.m_chainMaxTargets} enemies.");
                 }
             }
             if (DashEnabled)
-                b.Add(pt
+                lines.Add(pt
                     ? $"<color=#7FB2FF>Investida Relâmpago</color>: saltar enquanto corres vira uma investida rasteira e rápida ({DashStamina:0} de stamina)."
                     : $"<color=#7FB2FF>Thunder Dash</color>: jumping while running becomes a low, fast dash ({DashStamina:0} stamina).");
-            return string.Join("\n", b);
+            return string.Join("\n", lines);
         }
 
         // the jump becomes a low dart: the dash's velocity is set over the jump's and

@@ -127,14 +127,14 @@ namespace Runeforged
             var tris = new List<int>();
             var weights = new List<BoneWeight>();
             float dir = FlipPlates ? 1f : -1f;
-            foreach (var bone in new[] { "Left", "Right" })
+            foreach (var side in new[] { "Left", "Right" })
                 foreach (var piece in pieces)
                 {
                     // The bone name is the side plus the piece's suffix, so "Hand" looks for
                     // "LeftHand" and "RightHand". A missing bone only drops that piece on that
                     // side.
-                    int bi = System.Array.IndexOf(boneNames, bone + piece.Key);
-                    if (bi < 0) { log?.LogWarning("Crimson Fury: bone " + bone + piece.Key + " not found"); continue; }
+                    int bi = System.Array.IndexOf(boneNames, side + piece.Key);
+                    if (bi < 0) { log?.LogWarning("Crimson Fury: bone " + side + piece.Key + " not found"); continue; }
                     var m = piece.Value;
                     var v = m.vertices; var n = m.normals; var t = m.tangents; var u = m.uv;
                     // Triangle indices are local to each piece, so they are shifted by the number
@@ -244,14 +244,14 @@ namespace Runeforged
             // at a time.
             if (Charges > 0 && Time.time - lastHit > ChargeSeconds) Charges = 0;
 
-            bool should = Charges > 0 && Wearing(p) && p.InAttack();
+            bool boost = Charges > 0 && Wearing(p) && p.InAttack();
             // speedApplied makes the speed return to 1 once after the attack ends, and after that
             // the animator is left alone. With 8 charges at 0.05 the speed is 1.4.
-            if (should || speedApplied)
+            if (boost || speedApplied)
             {
                 var zsa = p.GetComponent<ZSyncAnimation>();
-                if (zsa != null) zsa.SetSpeed(should ? 1f + Charges * SpeedPerCharge : 1f);
-                speedApplied = should;
+                if (zsa != null) zsa.SetSpeed(boost ? 1f + Charges * SpeedPerCharge : 1f);
+                speedApplied = boost;
             }
         }
 

@@ -417,9 +417,9 @@ namespace Runeforged
         {
             // The text is added only once, on the outer call and not on an appending one, and only
             // for items of this mod.
-            if (appending || item?.m_shared == null || !RuneforgedPlugin.BySharedData.TryGetValue(item.m_shared, out ArsenalItem config)) return;
-            if (config.DescribeEffects == null) return;
-            string text = config.DescribeEffects(IsPortuguese());
+            if (appending || item?.m_shared == null || !RuneforgedPlugin.BySharedData.TryGetValue(item.m_shared, out ArsenalItem arsenalItem)) return;
+            if (arsenalItem.DescribeEffects == null) return;
+            string text = arsenalItem.DescribeEffects(IsPortuguese());
             if (!string.IsNullOrEmpty(text)) __result += "\n\n" + text;
         }
 

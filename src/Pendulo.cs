@@ -67,11 +67,11 @@ namespace Runeforged
             pos = pivot + dir * length;
             vel -= Vector3.Project(vel, dir);   // the stick only takes the speed along it
 
-            Quaternion parentRotation = parent.rotation * restLocalRotation;
-            Vector3 restDir = parentRotation * chainAxis;
+            Quaternion restRotation = parent.rotation * restLocalRotation;
+            Vector3 restDir = restRotation * chainAxis;
             // Turns the rest direction of chainAxis onto the current direction, on top of the
             // parent's rest pose.
-            transform.rotation = Quaternion.FromToRotation(restDir, dir) * parentRotation;
+            transform.rotation = Quaternion.FromToRotation(restDir, dir) * restRotation;
         }
     }
 }

@@ -32,9 +32,9 @@ namespace Runeforged
             float beat = (Time.time % Period) / Period;
             // A full bump at the start of each period and a 0.7 bump at 0.22 of it give the
             // two-beat pattern.
-            float on = Mathf.Max(Bump(beat, 0f), 0.7f * Bump(beat, 0.22f));
+            float pulse = Mathf.Max(Bump(beat, 0f), 0.7f * Bump(beat, 0.22f));
             // With Low 0.35 and Intensity 6, emission ranges from 2.1 at rest to 6 at a peak.
-            float level = Low + (1f - Low) * on;
+            float level = Low + (1f - Low) * pulse;
 
             // A property block changes only this renderer without copying its material. Reading it
             // first keeps other values already set on it.

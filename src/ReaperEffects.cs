@@ -63,12 +63,12 @@ namespace Runeforged
 
         internal static void Apply(CustomItem item, ManualLogSource log)
         {
-            var s = item.ItemDrop.m_itemData.m_shared;
+            var shared = item.ItemDrop.m_itemData.m_shared;
             // Zeroes chop damage, both base and per level.
-            s.m_damages.m_chop = 0; s.m_damagesPerLevel.m_chop = 0;
-            if (cut != null) s.m_attack.m_spawnOnTrigger = cut;
+            shared.m_damages.m_chop = 0; shared.m_damagesPerLevel.m_chop = 0;
+            if (cut != null) shared.m_attack.m_spawnOnTrigger = cut;
             // The secondary attack spawns the thrust and costs 25 stamina.
-            if (thrust != null) { s.m_secondaryAttack.m_spawnOnTrigger = thrust; s.m_secondaryAttack.m_attackStamina = 25; }
+            if (thrust != null) { shared.m_secondaryAttack.m_spawnOnTrigger = thrust; shared.m_secondaryAttack.m_attackStamina = 25; }
             VfxTint.Apply(item.ItemPrefab, Eclipse, log, "EclipseReaper");
         }
 
@@ -102,20 +102,20 @@ namespace Runeforged
 
         internal static string Describe(bool pt)
         {
-            var l = new List<string>();
-            if (thrust != null) l.Add(pt
+            var lines = new List<string>();
+            if (thrust != null) lines.Add(pt
                 ? "<color=#A37CFF>Impulso de Recuo</color> (ataque secundário): o propulsor dispara energia para trás e lança-te para a frente e para o ar, sem dano de queda."
                 : "<color=#A37CFF>Recoil Thrust</color> (secondary attack): the vent fires energy backwards and throws you forward and up, with no fall damage.");
             if (cut != null && cut.GetComponent<CorteSombrio>() is { } c)
             {
                 // Any value of 0 or below reads as every hit.
                 string which = c.OnComboHit <= 0 ? (pt ? "cada golpe" : "every hit") : (pt ? $"o {c.OnComboHit}.º golpe do combo" : $"hit {c.OnComboHit} of the combo");
-                l.Add(pt
+                lines.Add(pt
                     ? $"<color=#A37CFF>Corte Dimensional</color>: {which} lança uma meia-lua de energia escura que corta tudo em linha reta ({c.Speed * c.Life:0} m)."
                     : $"<color=#A37CFF>Dimensional Cut</color>: {which} throws a dark crescent of energy that cuts through everything in a line ({c.Speed * c.Life:0} m).");
             }
             // Yields an empty string when neither effect was built.
-            return string.Join("\n", l);
+            return string.Join("\n", lines);
         }
 
         internal static void AddTranslations(Dictionary<string, string> en, Dictionary<string, string> pt)

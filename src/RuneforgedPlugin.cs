@@ -395,10 +395,10 @@ namespace Runeforged
             GameObject prefab = custom.ItemPrefab;
             // MeshPath is relative to the clone's root, and a missing path fails only this item.
             Transform blade = prefab.transform.Find(it.MeshPath) ?? throw new Exception($"{it.MeshPath} not found in {it.BasePrefab}");
-            MeshFilter basePath = blade.GetComponent<MeshFilter>();
+            MeshFilter baseFilter = blade.GetComponent<MeshFilter>();
             MeshRenderer baseRenderer = blade.GetComponent<MeshRenderer>();
 
-            MeshFilter visPath = visual.GetComponent<MeshFilter>();
+            MeshFilter visualFilter = visual.GetComponent<MeshFilter>();
             // A visual without a MeshRenderer throws here. The caller catches it per item.
             Material srcMat = visual.GetComponent<MeshRenderer>().sharedMaterial;
 
@@ -418,10 +418,10 @@ namespace Runeforged
             // below is null when the blade had no MeshCollider and no BoxCollider.
             if (oldCol != null) { UnityEngine.Object.DestroyImmediate(oldCol); blade.gameObject.AddComponent<BoxCollider>(); }
 
-            it.Shape = new BladeShape(visPath.sharedMesh, it.PrefabName + "_mesh", blade.GetComponent<BoxCollider>());
+            it.Shape = new BladeShape(visualFilter.sharedMesh, it.PrefabName + "_mesh", blade.GetComponent<BoxCollider>());
             it.Shape.SetWidth(it.BladeWidth);
 
-            basePath.sharedMesh = it.Shape.Mesh;
+            baseFilter.sharedMesh = it.Shape.Mesh;
             baseRenderer.sharedMaterials = new[] { mat };
             // Without KeepMeshPosition the mesh moves to the parent's origin.
             if (!it.KeepMeshPosition) blade.localPosition = Vector3.zero;
@@ -432,7 +432,7 @@ namespace Runeforged
             it.MeshBaseScale = blade.localScale;
             it.MeshBaseRotation = blade.localRotation;
 
-            Logger.LogInfo($"{it.PrefabName}: base mesh '{(basePath.sharedMesh != null ? basePath.sharedMesh.name : "?")}' bounds {(basePath.sharedMesh != null ? basePath.sharedMesh.bounds.ToString("F3") : "?")}, ours {visPath.sharedMesh.bounds.ToString("F3")}, local pos {blade.localPosition:F3} rot {blade.localRotation.eulerAngles:F1} scale {blade.localScale:F3}");
+            Logger.LogInfo($"{it.PrefabName}: base mesh '{(baseFilter.sharedMesh != null ? baseFilter.sharedMesh.name : "?")}' bounds {(baseFilter.sharedMesh != null ? baseFilter.sharedMesh.bounds.ToString("F3") : "?")}, ours {visualFilter.sharedMesh.bounds.ToString("F3")}, local pos {blade.localPosition:F3} rot {blade.localRotation.eulerAngles:F1} scale {blade.localScale:F3}");
 
             it.ApplyRotation();
             it.ApplyScale();
@@ -441,9 +441,9 @@ namespace Runeforged
             var extras = new List<Renderer>();
             foreach (Transform child in visual.transform)
             {
-                MeshFilter childPath = child.GetComponent<MeshFilter>();
+                MeshFilter childFilter = child.GetComponent<MeshFilter>();
                 // Children without a mesh are skipped.
-                if (childPath == null) continue; // Pendulo_pingente and any armature bits
+                if (childFilter == null) continue; // Pendulo_pingente and any armature bits
 
                 // A null or empty marker means no child counts as a pendant.
                 bool pendant = !string.IsNullOrEmpty(it.PendulumChildMarker) && child.name.Contains(it.PendulumChildMarker);
@@ -459,7 +459,7 @@ namespace Runeforged
                 piece.transform.localPosition = child.localPosition;
                 piece.transform.localRotation = child.localRotation;
                 piece.transform.localScale = child.localScale;
-                piece.AddComponent<MeshFilter>().sharedMesh = childPath.sharedMesh;
+                piece.AddComponent<MeshFilter>().sharedMesh = childFilter.sharedMesh;
                 var renderer = piece.AddComponent<MeshRenderer>();
                 renderer.sharedMaterials = new[] { mat };
                 extras.Add(renderer);

@@ -71,10 +71,10 @@ namespace Runeforged
         }
         internal static void ApplySword(CustomItem item, ManualLogSource log)
         {
-            ItemDrop.ItemData.SharedData s = item.ItemDrop.m_itemData.m_shared;
-            s.m_damages.m_fire = 20f;
-            s.m_damagesPerLevel.m_fire = 2f;
-            if (strike != null) { s.m_secondaryAttack.m_spawnOnTrigger = strike; }
+            ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
+            shared.m_damages.m_fire = 20f;
+            shared.m_damagesPerLevel.m_fire = 2f;
+            if (strike != null) { shared.m_secondaryAttack.m_spawnOnTrigger = strike; }
             Transform attach = item.ItemPrefab.transform.Find("attach/default");
             if (attach != null)
             {
@@ -183,8 +183,8 @@ namespace Runeforged
         {
             // m_leftItem is private and read by reflection. If the field isn't found, this returns
             // false.
-            ItemDrop.ItemData l = p != null ? LeftItem?.GetValue(p) as ItemDrop.ItemData : null;
-            return l?.m_dropPrefab != null && l.m_dropPrefab.name == ShieldName;
+            ItemDrop.ItemData leftItem = p != null ? LeftItem?.GetValue(p) as ItemDrop.ItemData : null;
+            return leftItem?.m_dropPrefab != null && leftItem.m_dropPrefab.name == ShieldName;
         }
         internal static void Tick()
         {
