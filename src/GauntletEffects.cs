@@ -55,7 +55,7 @@ namespace Runeforged
             {
                 cs.RequireFullCombustion = true;
                 cs.Speed = 16f;
-                cs.Life = .30f;          // (life IS the distance; speed only changes how long it takes to get there)
+                cs.Life = .30f;          // seconds, so the wave runs Speed x Life = 4.8 m
                 cs.Radius = 1.3f;
             }
 
