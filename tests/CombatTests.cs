@@ -5,7 +5,7 @@ using Runeforged;
 using UnityEngine;
 using Xunit;
 
-// J7 Rimeheart, J8 Starcrusher, J9 Eclipse Reaper, J13 Bloodheart, J16 network: the player equips the
+// Rimeheart, Starcrusher, Eclipse Reaper, Bloodheart and the network: the player equips the
 // weapon and attacks creatures placed in front of it (it stands at the origin facing +Z), frames run,
 // and the results are read off the creatures and the player. Dispose puts everything back.
 [Collection("game")]
@@ -62,7 +62,7 @@ public class CombatTests : IDisposable
 
     private static float Lost(Character c) => c.GetMaxHealth() - c.GetHealth();
 
-    // ---- J7 Rimeheart ----
+    // ---- Rimeheart ----
 
     [Fact]
     public void RimeheartHitsStackFrostbiteAndTheFifthFreezes()
@@ -150,7 +150,7 @@ public class CombatTests : IDisposable
         Assert.Equal(5 * 0.6f * (150f + 70f + 15f), Lost(c), 1);
     }
 
-    // ---- J8 Starcrusher ----
+    // ---- Starcrusher ----
 
     [Fact]
     public void HeavyGravitySlowsACreaturesAnimationUntilItEnds()
@@ -234,7 +234,7 @@ public class CombatTests : IDisposable
         Assert.True(c.IsStaggering());
     }
 
-    // ---- J9 Eclipse Reaper ----
+    // ---- Eclipse Reaper ----
 
     [Fact]
     public void RecoilThrustLaunchesForwardAndUpWithoutFallDamage()
@@ -308,7 +308,7 @@ public class CombatTests : IDisposable
         Assert.Equal(160f, Lost(c), 2);
     }
 
-    // ---- J13 Bloodheart ----
+    // ---- Bloodheart ----
 
     /// <summary>Runs frames until the next bleed tick and returns the health it took.</summary>
     private static float NextTick(Character c)
@@ -403,7 +403,7 @@ public class CombatTests : IDisposable
         Assert.True(far.GetSEMan().HaveStatusEffect("SE_Runeforged_Sangramento5".GetStableHashCode()));
     }
 
-    // ---- J16 network ----
+    // ---- network ----
 
     [Fact]
     public void LaunchIsAppliedByTheOwnerOnly()

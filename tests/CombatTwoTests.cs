@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Thunderfang (J10), Crimson Fury (J11) and Surt's Forge sword and shield (J12), played as a player plays them.
+// Thunderfang, Crimson Fury and Surt's Forge sword and shield, played as a player plays them.
 [Collection("game")]
 public class CombatTwoTests : IDisposable
 {
@@ -93,7 +93,7 @@ public class CombatTwoTests : IDisposable
     private static List<GameObject> Fx(string name) =>
         Object.FindObjectsOfType<AutoDestruir>().Select(f => f.gameObject).Where(g => g.name == name + "(Clone)").ToList();
 
-    // ---- J10 Thunderfang ----
+    // ---- Thunderfang ----
 
     [Fact]
     public void ThunderfangHitsCallTheBlueChainLightningOnBothAttacks()
@@ -236,7 +236,7 @@ public class CombatTwoTests : IDisposable
         finally { hips.localPosition = rest; }
     }
 
-    // ---- J11 Crimson Fury ----
+    // ---- Crimson Fury ----
 
     [Fact]
     public void CrimsonFuryPunchesChargeSpeedUpAndThrowTheWaveAtFullCharge()
@@ -358,7 +358,7 @@ public class CombatTwoTests : IDisposable
         Assert.InRange(Peak(blade), 4.6f, 6f);
     }
 
-    // ---- J12 Surt's Forge ----
+    // ---- Surt's Forge ----
 
     [Fact]
     public void SurtsSwordHeatsUpToItsCapAndCoolsFourSecondsAfterTheLastHit()
